@@ -1,0 +1,19 @@
+namespace AldaFen.DataAccess
+{
+	public class Initializer
+	{
+		public static void Initialize () {
+			// No line of the program uses a data-access type: nothing to set up
+		}
+	}
+}
+
+namespace AldaFen.MySQLDataAccess
+{
+	public class Initializer
+	{
+		public static void Initialize () {
+			// No line of the program uses a MySQL data-access type: nothing to set up
+		}
+	}
+}
