@@ -55,8 +55,11 @@ namespace AldaFen.Tests
 					Application.Invoke(delegate { MainClass.ExitError("Test run ended"); });
 				}
 			}).Start();
-			MainClass.Main(args);
-			ended = true;
+			try {
+				MainClass.Main(args);
+			} finally {
+				ended = true;
+			}
 			return File.Exists(log) ? File.ReadAllText(log) : "";
 		}
 
