@@ -76,8 +76,8 @@ namespace AldaFen
 
 			Log.Info("AldaFen FMCG - Startup");
 
-			foreach (string inRec in args) {
-				if (inRec.ToLower() == "-window") {
+			foreach (string arg in args) {
+				if (arg.ToLower() == "-window") {
 					Decorated = true;
 				}
 			}
@@ -145,21 +145,21 @@ namespace AldaFen
 
 			// Database Connection.
 			for (int i = 0; i < 5000; i++) {
-				string connString = "DB" + i.ToString();
+				string connectionName = "DB" + i.ToString();
 
-				MySqlConnectionString Connections = new MySqlConnectionString();
-				string desc = Config.File.GetOrDefault("Connections/" + connString, "Description", "internal_def").ToLower();
-				Connections.Database = Config.File.GetOrDefault("Connections/" + connString, "Data", "Terminal_FMCG");
-				Connections.Username = Config.File.GetOrDefault("Connections/" + connString, "Username", "AldaFen");
-				Connections.Password = Config.File.GetOrDefault("Connections/" + connString, "Password", "<db-password>");
-				Connections.Server   = Config.File.GetOrDefault("Connections/" + connString, "Address", "127.0.0.1");
+				MySqlConnectionString connection = new MySqlConnectionString();
+				string desc = Config.File.GetOrDefault("Connections/" + connectionName, "Description", "internal_def").ToLower();
+				connection.Database = Config.File.GetOrDefault("Connections/" + connectionName, "Data", "Terminal_FMCG");
+				connection.Username = Config.File.GetOrDefault("Connections/" + connectionName, "Username", "AldaFen");
+				connection.Password = Config.File.GetOrDefault("Connections/" + connectionName, "Password", "<db-password>");
+				connection.Server   = Config.File.GetOrDefault("Connections/" + connectionName, "Address", "127.0.0.1");
 
-				if (connString == defaultConnection) {
-					MySql.AddDefaultConnectionString(Connections, "AldaFen-FMCG");
-					Log.Debug("Default Data Server : " + desc + " / " + Connections.Server + " / " + Connections.Database);
+				if (connectionName == defaultConnection) {
+					MySql.AddDefaultConnectionString(connection, "AldaFen-FMCG");
+					Log.Debug("Default Data Server : " + desc + " / " + connection.Server + " / " + connection.Database);
 				} else if (desc != "internal_def") {
-					MySql.AddConnectionString(Connections, desc);
-					Log.Debug("Data Server : " + desc + " / " + Connections.Server + " / " + Connections.Database);
+					MySql.AddConnectionString(connection, desc);
+					Log.Debug("Data Server : " + desc + " / " + connection.Server + " / " + connection.Database);
 				}
 			}
 
@@ -248,13 +248,13 @@ namespace AldaFen
 			}
 
 			// Formula
-			ArrayList FML = new ArrayList();
+			ArrayList formulas = new ArrayList();
 			using (MDataReader reader = MySql.ExecuteReader("select BarFormula from Formulas")) {
 				while (reader.Read()) {
-					FML.Add(reader["BarFormula"] as string);
+					formulas.Add(reader["BarFormula"] as string);
 				}
 			}
-			ObjectManager.Global["Formula"] = FML;
+			ObjectManager.Global["Formula"] = formulas;
 
 			// Serial
 			ObjectManager.Global["Serial"] = "";
