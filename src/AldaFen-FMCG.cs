@@ -54,9 +54,7 @@ namespace AldaFen
 				Directory.Delete("updates", true);
 			}
 
-			bool fileExist = File.Exists("settings.xml");
-
-			if (fileExist == true) {
+			if (File.Exists("settings.xml")) {
 				Config.File.Load("settings.xml");
 			}
 
@@ -99,7 +97,7 @@ namespace AldaFen
 			Application.Run();
 
 			// Uninitialize pole display
-			if ((PoleDisplay)ObjectManager.Global["POLE_Display"] != null) {
+			if (ObjectManager.Global["POLE_Display"] != null) {
 				((PoleDisplay)ObjectManager.Global["POLE_Display"]).ClearDisplay();
 			}
 
@@ -219,7 +217,7 @@ namespace AldaFen
 			ObjectManager.Global["LoyaltyCards"] = Config.File.GetOrDefault("LoyaltyCards", "Active", "Yes").ToUpper() == "YES";
 			try {
 				ObjectManager.Global["LoyaltyCardsLength"] = Convert.ToInt32(Config.File.GetOrDefault("LoyaltyCards", "NumberLength", "0"));
-				ObjectManager.Global["LoyaltyCardsPrefix"] = Convert.ToString(Config.File.GetOrDefault("LoyaltyCards", "Prefix", "30"));
+				ObjectManager.Global["LoyaltyCardsPrefix"] = Config.File.GetOrDefault("LoyaltyCards", "Prefix", "30");
 			} catch {
 				ObjectManager.Global["LoyaltyCardsLength"] = 0;
 				ObjectManager.Global["LoyaltyCardsPrefix"] = "";
@@ -278,9 +276,9 @@ namespace AldaFen
 				MySql.ExecuteScalar("INSERT INTO UpdateAvail (UpdateComponent,LastUpdateRecived,LastUpdatedID) VALUES ('SFVersion_Minor','1982-08-27 00:00:00',-1)");
 			if (Convert.ToInt32(MySql.ExecuteScalar("SELECT COUNT(LastUpdatedID) FROM UpdateAvail WHERE UpdateComponent = 'SFVersion_Private'")) == 0)
 				MySql.ExecuteScalar("INSERT INTO UpdateAvail (UpdateComponent,LastUpdateRecived,LastUpdatedID) VALUES ('SFVersion_Private','1982-08-27 00:00:00',-1)");
-			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + Convert.ToString(System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileMajorPart) + " WHERE UpdateComponent = 'SFVersion_Major';");
-			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + Convert.ToString(System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileMinorPart) + " WHERE UpdateComponent = 'SFVersion_Minor';");
-			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + Convert.ToString(System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FilePrivatePart) + " WHERE UpdateComponent = 'SFVersion_Private';");
+			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileMajorPart + " WHERE UpdateComponent = 'SFVersion_Major';");
+			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileMinorPart + " WHERE UpdateComponent = 'SFVersion_Minor';");
+			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FilePrivatePart + " WHERE UpdateComponent = 'SFVersion_Private';");
 
 			Application.Invoke(delegate {
 				AldaFen.GtkUI.Initializer.Initialize2();
