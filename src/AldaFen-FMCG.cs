@@ -281,7 +281,7 @@ namespace AldaFen
 			MySql.ExecuteNonQuery("UPDATE UpdateAvail SET LastUpdatedID = " + System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FilePrivatePart + " WHERE UpdateComponent = 'SFVersion_Private';");
 
 			Application.Invoke(delegate {
-				AldaFen.GtkUI.Initializer.Initialize2();
+				AldaFen.GtkUI.Initializer.InitializeUIManager();
 				AldaFen.Plugins.Initializer.Initialize();
 
 				IUIManager uiManager = (IUIManager)ObjectManager.Global[typeof(IUIManager)];

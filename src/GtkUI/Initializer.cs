@@ -22,7 +22,7 @@ namespace AldaFen.GtkUI
 			MainWindow.ShowAll();
 		}
 
-		public static void Initialize2 () {
+		public static void InitializeUIManager () {
 			ObjectManager.Global[typeof(IUIManager)] = new GtkUIManager(MainWindow);
 		}
 	}
