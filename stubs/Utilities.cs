@@ -1,4 +1,5 @@
 // Stand-in for Opmind.Utilities: the settings file, the program-wide registry and mono's paths
+using System.Collections;
 using System.Xml;
 
 namespace Opmind.Utilities
@@ -24,7 +25,7 @@ namespace Opmind.Utilities
 	public class ObjectManager
 	{
 		// Program-wide registry, keyed by name or by type; null for a key never set
-		public static readonly System.Collections.Hashtable Global = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable());
+		public static readonly Hashtable Global = Hashtable.Synchronized(new Hashtable());
 	}
 }
 
